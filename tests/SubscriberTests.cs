@@ -134,6 +134,12 @@ namespace Remote.Subscriber.Tests
             TagBcastMessageString message = Assert.IsType<TagBcastMessageString>(routed);
             Assert.Equal((short)StreamZeroMsg.BCAST_MSG_STRING, message.MsgHeader.MsgCode);
             Assert.Equal("Trading halted", Encoding.ASCII.GetString(message.Message, 0, message.MsgLength));
+
+            m_Subscriber.Stop();
+            System.Threading.Thread.Sleep(300);
+            while (m_Worker.Routed.TryTake(out routed)) { }
+            m_Mis.Broadcast(2, "After stop");
+            Assert.False(m_Worker.Routed.TryTake(out routed, 500), "UDP still routed after Stop");
         }
 
         [Fact]

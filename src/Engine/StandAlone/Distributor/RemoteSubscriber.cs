@@ -41,6 +41,7 @@ namespace Remote.Subscriber
         public void Stop()
         {
             m_TCPReceiver.Stop();
+            m_UDPReceiver.Stop();
         }
         #endregion
 

@@ -35,15 +35,15 @@ namespace Remote.Subscriber
                     Array.Copy(ExType, 0, byte_LogOnResp, 533, ExType.Length);
                 m_LogonResponse = byte_LogOnResp;
 
-                TagBestFiveRequest tagBestFiveUnsubscribeRequestInstance = MessageFactory.Instance.GetTagBestFiveRequest(false);
-                tagBestFiveUnsubscribeRequestInstance.Token = -1;
-                tagBestFiveUnsubscribeRequestInstance.tMsgHeader.MarketSegmentID = -1;
-                m_SubscribeForAllRequest = GenericMethods.ObjectToBytes(tagBestFiveUnsubscribeRequestInstance);
-
-                TagBestFiveRequest tagBestFiveSubscribeRequestInstance = MessageFactory.Instance.GetTagBestFiveRequest(true);
+                TagBestFiveRequest tagBestFiveSubscribeRequestInstance = MessageFactory.Instance.GetTagBestFiveRequest(false);
                 tagBestFiveSubscribeRequestInstance.Token = -1;
                 tagBestFiveSubscribeRequestInstance.tMsgHeader.MarketSegmentID = -1;
-                m_UnsubscribeForAllRequest = GenericMethods.ObjectToBytes(tagBestFiveSubscribeRequestInstance);
+                m_SubscribeForAllRequest = GenericMethods.ObjectToBytes(tagBestFiveSubscribeRequestInstance);
+
+                TagBestFiveRequest tagBestFiveUnsubscribeRequestInstance = MessageFactory.Instance.GetTagBestFiveRequest(true);
+                tagBestFiveUnsubscribeRequestInstance.Token = -1;
+                tagBestFiveUnsubscribeRequestInstance.tMsgHeader.MarketSegmentID = -1;
+                m_UnsubscribeForAllRequest = GenericMethods.ObjectToBytes(tagBestFiveUnsubscribeRequestInstance);
 
                 TagBcastHeartBeat testHeartBeatSize = MessageFactory.Instance.GetTagBcastHeartBeat();
                 m_HeartBeatMessage = GenericMethods.ObjectToBytes(testHeartBeatSize);
