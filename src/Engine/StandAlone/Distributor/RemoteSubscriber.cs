@@ -23,7 +23,7 @@ namespace Remote.Subscriber
         #endregion Constructors
 
         #region Properties
-        public COMPONENT_NUMBER NUMBER { get { return (COMPONENT_NUMBER)1; } }
+        public COMPONENT_NUMBER NUMBER { get { return COMPONENT_NUMBER.REMOTE_SUBSCRIBER; } }
         IFlowMessageCallBack IBridge.Subscribe { get { return null; } }
         IFlowMessageCallBack IBridge.Publish { set { publish = value; } }
         #endregion Properties

@@ -49,7 +49,7 @@ namespace Remote.Subscriber
                 m_HeartBeatMessage = GenericMethods.ObjectToBytes(testHeartBeatSize);
 
                 TagBcastHeartBeat testUDPAliveRequestSize = MessageFactory.Instance.GetTagBcastHeartBeat();
-                testUDPAliveRequestSize.tMsgHeader.MsgCode = -10002;
+                testUDPAliveRequestSize.tMsgHeader.MsgCode = (short)StreamZeroMsg.UDP_ALIVE_REQUEST;
                 m_UDPAliveRequest = GenericMethods.ObjectToBytes(testUDPAliveRequestSize);
             }
             catch (Exception ex)
