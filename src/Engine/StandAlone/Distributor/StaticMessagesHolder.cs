@@ -45,12 +45,12 @@ namespace Remote.Subscriber
                 tagBestFiveUnsubscribeRequestInstance.tMsgHeader.MarketSegmentID = -1;
                 m_UnsubscribeForAllRequest = GenericMethods.ObjectToBytes(tagBestFiveUnsubscribeRequestInstance);
 
-                TagBcastHeartBeat testHeartBeatSize = MessageFactory.Instance.GetTagBcastHeartBeat();
-                m_HeartBeatMessage = GenericMethods.ObjectToBytes(testHeartBeatSize);
+                TagBcastHeartBeat heartBeat = MessageFactory.Instance.GetTagBcastHeartBeat();
+                m_HeartBeatMessage = GenericMethods.ObjectToBytes(heartBeat);
 
-                TagBcastHeartBeat testUDPAliveRequestSize = MessageFactory.Instance.GetTagBcastHeartBeat();
-                testUDPAliveRequestSize.tMsgHeader.MsgCode = (short)StreamZeroMsg.UDP_ALIVE_REQUEST;
-                m_UDPAliveRequest = GenericMethods.ObjectToBytes(testUDPAliveRequestSize);
+                TagBcastHeartBeat udpAliveRequest = MessageFactory.Instance.GetTagBcastHeartBeat();
+                udpAliveRequest.tMsgHeader.MsgCode = (short)StreamZeroMsg.UDP_ALIVE_REQUEST;
+                m_UDPAliveRequest = GenericMethods.ObjectToBytes(udpAliveRequest);
             }
             catch (Exception ex)
             {
