@@ -77,18 +77,14 @@ namespace Remote.Subscriber
             try
             {
                 m_Worker.UIAndLog("Successfully connected.");
-                byte[] byLogonResp = null;
-                byLogonResp = PackUnderlyingData(StaticMessagesHolder.GetLogonResponse());
+                byte[] byLogonResp = PackUnderlyingData(StaticMessagesHolder.GetLogonResponse());
                 m_Socket.Send(byLogonResp);
                 m_Worker.UIAndLog("Logon response sent.");
                 m_KeepAliveManager.Start();
 
                 if (RemoteSubscriberConstants.Instance.DistributorType == "UDP")
                 {
-                    byte[] UDPAliveReq = null;
-                    byte[] byteTemp = null;
-                    byteTemp = StaticMessagesHolder.GetUDPAliveRequest();
-                    UDPAliveReq = PackUnderlyingData(byteTemp);
+                    byte[] UDPAliveReq = PackUnderlyingData(StaticMessagesHolder.GetUDPAliveRequest());
                     m_Socket.Send(UDPAliveReq);
                     m_Worker.UIAndLog("UDP Alive Request Sent.");
                     UDPReceiver.mreTCPConnect.Set();
@@ -150,7 +146,7 @@ namespace Remote.Subscriber
                     else
                     {
                         m_Worker.UIAndLog("Invalid MIS  IP " + remoteIP + " Port " + remotePort + " or OMS is not reachable.");
-                        System.Threading.Thread.Sleep(2000);
+                        Thread.Sleep(2000);
                         KillOtherApp("ReservedFeedHandler");
                         Environment.Exit(0);
                     }
@@ -185,12 +181,11 @@ namespace Remote.Subscriber
                 for (int i = 0; i < pcMessages.Count; i++)
                 {
                     outputByte = (byte[])pcMessages[i];
-                    nMessageCode = BitConverter.ToInt16(((byte[])pcMessages[i]), 7);
-                    pcMessages[i] = outputByte;
+                    nMessageCode = BitConverter.ToInt16(outputByte, 7);
                     if (RemoteSubscriberConstants.Instance.EnableLogMsgCode)
                         switch (nMessageCode)
                         {
-                            case (int)(StreamZeroMsg.BCAST_MSG_STRING):
+                            case (int)StreamZeroMsg.BCAST_MSG_STRING:
                                 m_Worker.Log("MsgCode:" + nMessageCode + ":BCAST_MSG_STRING");
                                 break;
                             default:
@@ -201,7 +196,7 @@ namespace Remote.Subscriber
                     switch (nMessageCode)
                     {
                         case (int)StreamZeroMsg.BCAST_MSG_STRING:
-                            ProcessExchangeMessage((byte[])pcMessages[i]);
+                            ProcessExchangeMessage(outputByte);
                             break;
                     }
                 }
@@ -214,13 +209,12 @@ namespace Remote.Subscriber
 
         public void ProcessExchangeMessage(byte[] pcMessage)
         {
-            TagBcastMessageString bcastMessageString = new TagBcastMessageString();
-            bcastMessageString = (TagBcastMessageString)Methods.BytesToStruct(pcMessage, typeof(TagBcastMessageString));
+            TagBcastMessageString bcastMessageString = (TagBcastMessageString)Methods.BytesToStruct(pcMessage, typeof(TagBcastMessageString));
 
              m_Worker.DbAccessor.UpdateBCastExgMessages(bcastMessageString.MsgHeader.MarketSegmentID,
-                (int)bcastMessageString.MsgHeader.MsgCode, bcastMessageString.MsgHeader.TimeStamp,
+                bcastMessageString.MsgHeader.MsgCode, bcastMessageString.MsgHeader.TimeStamp,
                 Encoding.ASCII.GetString(bcastMessageString.ActionCode),
-                (int)bcastMessageString.MsgLength, Encoding.ASCII.GetString(bcastMessageString.Message));
+                bcastMessageString.MsgLength, Encoding.ASCII.GetString(bcastMessageString.Message));
         }
 
         public static void KillOtherApp(string sProcessName)
@@ -283,7 +277,7 @@ namespace Remote.Subscriber
 
         private void ConnectAgain()
         {
-            InputBox inputbox = new InputBox("Please enter a valid IPAddress:Port", "Enter MIS IPAddress", RemoteSubscriberConstants.Instance.MIS_IP.ToString() + ":" + RemoteSubscriberConstants.Instance.MIS_PORT.ToString());
+            InputBox inputbox = new InputBox("Please enter a valid IPAddress:Port", "Enter MIS IPAddress", RemoteSubscriberConstants.Instance.MIS_IP + ":" + RemoteSubscriberConstants.Instance.MIS_PORT);
             inputbox.TopLevel = true;
             if (inputbox.ShowDialog() == DialogResult.OK)
             {
@@ -316,8 +310,7 @@ namespace Remote.Subscriber
                 default:
                     return;
             }
-            Object obj = Methods.BytesToStruct(RawByte, typeof(TagMostActiveRequest));
-            TagMostActiveRequest mostActiveRequest = obj as TagMostActiveRequest;
+            TagMostActiveRequest mostActiveRequest = (TagMostActiveRequest)Methods.BytesToStruct(RawByte, typeof(TagMostActiveRequest));
 
             if (mostActiveRequest.MsgHeader.MarketSegmentID == (int)SegmentID.MCX)
                 if (!BusinessConstant.Instance.ISRational) { mostActiveRequest.tagMostActiveFilter.nMaxValue *= 1000 * 1000 * 10; mostActiveRequest.tagMostActiveFilter.nMinValue *= 1000 * 1000 * 10; }
@@ -426,8 +419,7 @@ namespace Remote.Subscriber
                 default:
                     return;
             }
-            Object obj = Methods.BytesToStruct(RawByte, typeof(TagTopGainersLosersRequest));
-            TagTopGainersLosersRequest tagTopGainersLosersRequest = obj as TagTopGainersLosersRequest;
+            TagTopGainersLosersRequest tagTopGainersLosersRequest = (TagTopGainersLosersRequest)Methods.BytesToStruct(RawByte, typeof(TagTopGainersLosersRequest));
 
             if (tagTopGainersLosersRequest.MsgHeader.MarketSegmentID == (int)SegmentID.MCX)
                 if (!BusinessConstant.Instance.ISRational) { tagTopGainersLosersRequest.tagTopGainersLosersFilter.nMaxValue *= 1000 * 1000 * 10; tagTopGainersLosersRequest.tagTopGainersLosersFilter.nMinValue *= 1000 * 1000 * 10; }
@@ -527,12 +519,10 @@ namespace Remote.Subscriber
         private byte[] PackUnderlyingData(object o)
         {
             byte[] responseBytes = o as byte[];
-            byte[] Compressed; 
-            Compressed = xfragmentor.Compress(responseBytes);
+            byte[] Compressed = xfragmentor.Compress(responseBytes);
 
             string Length = Methods.PadLeft(Compressed.Length);
-            byte[] byLength = new byte[5];
-            byLength = Encoding.ASCII.GetBytes(Length);
+            byte[] byLength = Encoding.ASCII.GetBytes(Length);
 
             byte[] byMessage = new byte[Compressed.Length + 5];
             Buffer.BlockCopy(byLength, 0, byMessage, 0, 5);
