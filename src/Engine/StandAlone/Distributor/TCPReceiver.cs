@@ -577,53 +577,53 @@ namespace Remote.Subscriber
             short code = 0;
             switch (RequestMessageCode)
             {
-                case (short)30026:
-                    code = (short)30038;
+                case 30026:
+                    code = 30038;
                     break;
-                case (short)30027:
-                    code = (short)30039;
+                case 30027:
+                    code = 30039;
                     break;
-                case (short)30032:
-                    code = (short)30041;
+                case 30032:
+                    code = 30041;
                     break;
-                case (short)30033:
-                    code = (short)30042;
+                case 30033:
+                    code = 30042;
                     break;
-                case (short)30044:
-                    code = (short)30056;
+                case 30044:
+                    code = 30056;
                     break;
-                case (short)30045:
-                    code = (short)30057;
+                case 30045:
+                    code = 30057;
                     break;
-                case (short)30050:
-                    code = (short)30059;
+                case 30050:
+                    code = 30059;
                     break;
-                case (short)30051:
-                    code = (short)30060;
+                case 30051:
+                    code = 30060;
                     break;
-                case (short)30062:
-                    code = (short)30074;
+                case 30062:
+                    code = 30074;
                     break;
-                case (short)30063:
-                    code = (short)30075;
+                case 30063:
+                    code = 30075;
                     break;
-                case (short)30068:
-                    code = (short)30077;
+                case 30068:
+                    code = 30077;
                     break;
-                case (short)30069:
-                    code = (short)30078;
+                case 30069:
+                    code = 30078;
                     break;
-                case (short)30080:
-                    code = (short)30092;
+                case 30080:
+                    code = 30092;
                     break;
-                case (short)30081:
-                    code = (short)30093;
+                case 30081:
+                    code = 30093;
                     break;
-                case (short)30086:
-                    code = (short)30095;
+                case 30086:
+                    code = 30095;
                     break;
-                case (short)30087:
-                    code = (short)30096;
+                case 30087:
+                    code = 30096;
                     break;
             }
             return code;
